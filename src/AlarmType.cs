@@ -1,0 +1,8 @@
+namespace BatteryLimiter
+{
+    public enum AlarmType
+    {
+        HighCharge,
+        LowCharge
+    }
+}
