@@ -372,9 +372,7 @@ namespace BatteryLimiter
                 else
                     txtLifeRemaining.Text = string.Format("Expected lifetime: Not estimated.");
 
-                // TaskbarItemInfo.ProgressValue expects 0.0 to 1.0, yet it is given the 0–100
-                // value, so any reading of 1 or more sits at or beyond the top of the range.
-                TaskBarProgress.ProgressValue = currBattery.LifePercent;
+                TaskBarProgress.ProgressValue = currBattery.LifePercent / 100;
             }));
 
             // Counts as "online" only when mains power is present and a battery exists; a desktop
@@ -707,11 +705,10 @@ namespace BatteryLimiter
             opener.FileOk -= this.opener_FileOk;
 
             string filename = opener.FileName;
-            // Only an existing .wav file is taken. The extension check is case-sensitive, so
-            // "ALARM.WAV" is rejected.
+            // Only an existing .wav file is taken, "ALARM.WAV" as well as "alarm.wav".
             if (string.IsNullOrEmpty(filename) == false &&
                 System.IO.File.Exists(opener.FileName) == true &&
-                System.IO.Path.GetExtension(filename) == ".wav")
+                string.Equals(System.IO.Path.GetExtension(filename), ".wav", StringComparison.OrdinalIgnoreCase))
             {
                 UserSettings.CustomAlarmPath = filename;
                 UserSettings.Save();
