@@ -380,13 +380,15 @@ namespace BatteryLimiter
             // high-charge alarm.
             bool isBatteryOnline = currBattery.PowerLineStatus == System.Windows.Forms.PowerLineStatus.Online && currBattery.ChargeStatus != System.Windows.Forms.BatteryChargeStatus.NoSystemBattery;
 
+            // SetThreadExecutionState holds only for the calling thread, so the sleep block is set
+            // and cleared on the UI thread, where a failure may also close the window.
             if (isBatteryOnline)
             {
-                NemaSpavanja();
+                this.Dispatcher.Invoke(new Action(NemaSpavanja));
             }
             else
             {
-                VratiSpavanje();
+                this.Dispatcher.Invoke(new Action(VratiSpavanje));
             }
 
             // The high limit is inclusive: with chargeLimitValue 80, a reading of exactly 80 on
