@@ -677,10 +677,10 @@ namespace BatteryLimiter
         {
             // TrackBackground has to be a named Border in the slider's template; the lookup works
             // only once the template has been applied, which Loaded ensures.
-            Border garter = (Border)ChargeSlider.Template.FindName("TrackBackground", ChargeSlider);
+            Border trackBackground = (Border)ChargeSlider.Template.FindName("TrackBackground", ChargeSlider);
 
             Foreground = selectedBrush;
-            garter.Background = selectedBrush;
+            trackBackground.Background = selectedBrush;
             BL_Logo.Background = selectedBrush;
             TweetBkg.Fill = selectedBrush;
             SettingsBkg.Fill = selectedBrush;
