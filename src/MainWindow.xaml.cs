@@ -456,7 +456,7 @@ namespace BatteryLimiter
 
                 // AlarmSound names an embedded resource stream; the same key is written by
                 // Ellipse_MouseLeftButtonDown.
-                snd = new SoundPlayer((System.IO.Stream)Properties.Resources.ResourceManager.GetStream(UserSettings.AlarmSound));
+                snd = new SoundPlayer(Properties.Resources.ResourceManager.GetStream(UserSettings.AlarmSound));
                 if (IsAlarming == true)
                     MainWindow_TriggerAlarm(this, null);
             }
@@ -498,7 +498,7 @@ namespace BatteryLimiter
                 }
                 catch (Exception ex)
                 {
-                    testResult = string.Format("ERROR TEST RESULT: {0}", ex.Message.ToString());
+                    testResult = string.Format("ERROR TEST RESULT: {0}", ex.Message);
                 }
 
                 this.Dispatcher.Invoke(() =>
@@ -632,7 +632,7 @@ namespace BatteryLimiter
                 }
                 catch (Exception ex)
                 {
-                    result = string.Format("ERROR TEST RESULT: {0}", ex.Message.ToString());
+                    result = string.Format("ERROR TEST RESULT: {0}", ex.Message);
                 }
             }
 
@@ -892,7 +892,7 @@ namespace BatteryLimiter
             if (snd == null)
                 snd = new SoundPlayer();
 
-            snd.Stream = (System.IO.Stream)Properties.Resources.ResourceManager.GetStream(UserSettings.AlarmSound);
+            snd.Stream = Properties.Resources.ResourceManager.GetStream(UserSettings.AlarmSound);
 
             if (IsAlarming)
             {
