@@ -501,19 +501,12 @@ namespace BatteryLimiter
                     testResult = string.Format("ERROR TEST RESULT: {0}", ex.Message);
                 }
 
-                this.Dispatcher.Invoke(() =>
-                {
-                    return smart.TestResults.Text = string.Format("{1} :: {0}", testResult, DateTime.Now.ToLongTimeString());
-                });
+                this.Dispatcher.Invoke(() => smart.TestResults.Text = string.Format("{1} :: {0}", testResult, DateTime.Now.ToLongTimeString()));
 
             }
             else
             {
-                this.Dispatcher.Invoke(() =>
-                {
-                    return smart.TestResults.Text = "....";
-                }
-                );
+                this.Dispatcher.Invoke(() => smart.TestResults.Text = "....");
 
                 // The test timer stops itself once the setting is turned off, so it runs only
                 // while URL testing stays enabled.
