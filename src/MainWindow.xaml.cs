@@ -788,10 +788,10 @@ namespace BatteryLimiter
         private void TweetBtn_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             e.Handled = true;
-            using (var ie = new Process())
+            using (var browser = new Process())
             {
-                ie.StartInfo.FileName = "https://twitter.com/@example_app";
-                ie.Start();
+                browser.StartInfo.FileName = "https://twitter.com/@example_app";
+                browser.Start();
             }
         }
 
